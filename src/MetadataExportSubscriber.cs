@@ -14,7 +14,6 @@ using Gemstone.StringExtensions;
 using Gemstone.Timeseries.Adapters;
 using sttp;
 using AdoDataConnection = Gemstone.Data.AdoDataConnection;
-using DataExtensions = Gemstone.Data.DataExtensions.DataExtensions;
 using MessageLevel = Gemstone.Diagnostics.MessageLevel;
 
 namespace openHistorian.Adapters;
