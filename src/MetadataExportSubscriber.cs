@@ -92,7 +92,7 @@ public class MetadataExportSubscriber : DataSubscriber
     /// <c>Device</c>, <c>Measurement</c> and <c>Phasor</c>.
     /// </summary>
     [ConnectionStringParameter]
-    [DefaultValue("Device,Measurement,Phasor")]
+    [DefaultValue(DefaultExportTables)]
     [Description("Defines the comma-separated list of meta-data tables to include in the CRUD export. Available tables: Device, Measurement, Phasor.")]
     [Label("Export Tables")]
     public string ExportTables { get; set; } = DefaultExportTables;
