@@ -656,7 +656,7 @@ public class MetadataExportSubscriber : DataSubscriber
         bool hasBaseKV = columns.Contains("BaseKV");
         // Voltage references can only be resolved when rows carry their own ID and one of the two
         // reference columns exists.
-        bool hasPrimaryVoltageID = columns.Contains("ID") && (columns.Contains("PrimaryVoltageID") || columns.Contains("DestinationPhasorID"));
+        bool hasVoltageReferences = columns.Contains("ID") && (columns.Contains("PrimaryVoltageID") || columns.Contains("DestinationPhasorID"));
         // PrimaryVoltageID is preferred. DestinationPhasorID is used only when PrimaryVoltageID is
         // absent.
         string voltageReferenceField = columns.Contains("PrimaryVoltageID") ? "PrimaryVoltageID" : "DestinationPhasorID";
@@ -665,7 +665,7 @@ public class MetadataExportSubscriber : DataSubscriber
         Dictionary<int, string> phasorAcronyms = new();
         Dictionary<int, int> phasorVoltageReferences = new();
 
-        if (hasPrimaryVoltageID)
+        if (hasVoltageReferences)
         {
             foreach (DataRow row in phasorDetail.Rows)
             {
@@ -737,7 +737,7 @@ public class MetadataExportSubscriber : DataSubscriber
             if (hasBaseKV)
                 newValues["BaseKV"] = row.ConvertField<int>("BaseKV");
 
-            if (hasPrimaryVoltageID)
+            if (hasVoltageReferences)
             {
                 int id = row.ConvertField<int>("ID");
 
