@@ -350,22 +350,22 @@ public class MetadataExportSubscriber : DataSubscriber
             string connectionString = hasConnectionString ? row.Field<string>("ConnectionString") ?? string.Empty : string.Empty;
 
             // Build the contact list from the available device detail fields
-            Dictionary<string, string> keyValuePairs = new();
+            Dictionary<string, string> contactListPairs = new();
 
             if (hasCompanyAcronym)
-                keyValuePairs["companyAcronym"] = row.Field<string>("CompanyAcronym") ?? string.Empty;
+                contactListPairs["companyAcronym"] = row.Field<string>("CompanyAcronym") ?? string.Empty;
 
             if (hasProtocolName)
-                keyValuePairs["protocolName"] = protocolName;
+                contactListPairs["protocolName"] = protocolName;
 
             if (hasVendorAcronym)
-                keyValuePairs["vendorAcronym"] = row.Field<string>("VendorAcronym") ?? string.Empty;
+                contactListPairs["vendorAcronym"] = row.Field<string>("VendorAcronym") ?? string.Empty;
 
             if (hasVendorDeviceName)
-                keyValuePairs["vendorDeviceName"] = row.Field<string>("VendorDeviceName") ?? string.Empty;
+                contactListPairs["vendorDeviceName"] = row.Field<string>("VendorDeviceName") ?? string.Empty;
 
             if (hasInterconnectionName)
-                keyValuePairs["interconnectionName"] = row.Field<string>("InterconnectionName") ?? string.Empty;
+                contactListPairs["interconnectionName"] = row.Field<string>("InterconnectionName") ?? string.Empty;
 
             // For independently synchronized devices, add the phasor protocol to the connection string
             if (SyncIndependentDevices && !string.IsNullOrWhiteSpace(protocolName))
@@ -410,7 +410,7 @@ public class MetadataExportSubscriber : DataSubscriber
                 ["AccessID"] = accessID,
                 ["Longitude"] = longitude,
                 ["Latitude"] = latitude,
-                ["ContactList"] = keyValuePairs.JoinKeyValuePairs(),
+                ["ContactList"] = contactListPairs.JoinKeyValuePairs(),
                 ["Internal"] = Internal,
                 ["Enabled"] = AutoEnableSyncedDevices
             };
