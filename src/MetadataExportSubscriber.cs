@@ -378,7 +378,7 @@ public class MetadataExportSubscriber : DataSubscriber
             }
 
             // Determine the parent reference used by the device synchronization
-            object originalSource = null;
+            object originalSource;
 
             // Without independent synchronization, the original source is the prefixed parent
             // acronym (or the device's own acronym when it has no parent). In internal mode it is
